@@ -50,6 +50,9 @@ internal static class Win32
     [DllImport("gdi32.dll")]
     public static extern bool DeleteDC(nint hdc);
 
+    public const int LOGPIXELSX = 88, HORZRES = 8, VERTRES = 10, HALFTONE = 4;
+    public const uint SRCCOPY = 0x00CC0020;
+
     /// <summary>logpixelsx = 88, horzres = 8, vertres = 10</summary>
     [DllImport("gdi32.dll")]
     public static extern int GetDeviceCaps(nint hdc, int index);

@@ -1,0 +1,37 @@
+using System.Net.Http;
+using GARRIVO.Impresora;
+using Xunit;
+
+// Todas las pruebas comparten el puerto 17777 y Config.Carpeta: van de a una.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GARRIVO.Impresora.Pruebas;
+
+/// <summary>El servidor, arrancado una vez como lo arranca Main, y un cliente para hablarle.</summary>
+static class Arranque
+{
+    static readonly Lazy<HttpClient> Cliente = new(() =>
+    {
+        _ = Task.Run(Servidor.Iniciar);
+        var cliente = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:17777") };
+        for (int i = 0; i < 50; i++)
+        {
+            try { cliente.GetAsync("/estado").Wait(); return cliente; }
+            catch (AggregateException) { Thread.Sleep(100); }
+        }
+        return cliente;
+    });
+
+    /// <summary>Guarda la configuración de la que parte cada prueba.</summary>
+    public static void Configurar(params string[] origenes) =>
+        new Config { Origenes = [.. origenes] }.Guardar();
+
+    public static async Task<HttpResponseMessage> Pedir(HttpMethod metodo, string ruta, string? origen,
+        HttpContent? cuerpo = null, params (string, string)[] encabezados)
+    {
+        var pedido = new HttpRequestMessage(metodo, ruta) { Content = cuerpo };
+        if (origen != null) pedido.Headers.Add("Origin", origen);
+        foreach (var (nombre, valor) in encabezados) pedido.Headers.Add(nombre, valor);
+        return await Cliente.Value.SendAsync(pedido);
+    }
+}
