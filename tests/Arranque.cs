@@ -10,8 +10,12 @@ namespace GARRIVO.Impresora.Pruebas;
 /// <summary>El servidor, arrancado una vez como lo arranca Main, y un cliente para hablarle.</summary>
 static class Arranque
 {
+    /// <summary>Donde gdi32.dll (stubs/windows.c) escribe lo que se imprime.</summary>
+    public static readonly string Salida = Path.Combine(Path.GetTempPath(), "garrivo-salida-prueba.txt");
+
     static readonly Lazy<HttpClient> Cliente = new(() =>
     {
+        Environment.SetEnvironmentVariable("GARRIVO_SALIDA_PRUEBA", Salida);
         _ = Task.Run(Servidor.Iniciar);
         var cliente = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:17777") };
         for (int i = 0; i < 50; i++)
@@ -23,8 +27,14 @@ static class Arranque
     });
 
     /// <summary>Guarda la configuración de la que parte cada prueba.</summary>
-    public static void Configurar(params string[] origenes) =>
-        new Config { Origenes = [.. origenes] }.Guardar();
+    public static void Configurar(params string[] origenes) => Configurar(new Config(), origenes);
+
+    public static void Configurar(Config config, params string[] origenes)
+    {
+        config.Origenes = [.. origenes];
+        config.Guardar();
+        File.Delete(Salida);
+    }
 
     public static async Task<HttpResponseMessage> Pedir(HttpMethod metodo, string ruta, string? origen,
         HttpContent? cuerpo = null, params (string, string)[] encabezados)
