@@ -7,15 +7,20 @@ using Xunit;
 
 namespace GARRIVO.Impresora.Pruebas;
 
-/// <summary>El servidor, arrancado una vez como lo arranca Main, y un cliente para hablarle.</summary>
+/// <summary>
+/// El servidor, arrancado una vez como lo arranca Main (con su mutex), y un cliente para hablarle.
+/// </summary>
 static class Arranque
 {
     /// <summary>Donde gdi32.dll (stubs/windows.c) escribe lo que se imprime.</summary>
     public static readonly string Salida = Path.Combine(Path.GetTempPath(), "garrivo-salida-prueba.txt");
 
+    static Mutex? unica;
+
     static readonly Lazy<HttpClient> Cliente = new(() =>
     {
         Environment.SetEnvironmentVariable("GARRIVO_SALIDA_PRUEBA", Salida);
+        unica = new Mutex(true, "Local\\GARRIVO-Impresora", out _);
         _ = Task.Run(Servidor.Iniciar);
         var cliente = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:17777") };
         for (int i = 0; i < 50; i++)
