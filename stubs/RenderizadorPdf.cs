@@ -72,9 +72,11 @@ namespace Windows.Data.Pdf
             escritor.Write(opciones.DestinationWidth);
             escritor.Write(opciones.DestinationHeight);
             var c = opciones.BackgroundColor;
-            var pixel = new byte[] { c.B, c.G, c.R, c.A };
-            for (long i = 0; i < (long)opciones.DestinationWidth * opciones.DestinationHeight; i++)
-                escritor.Write(pixel);
+            var fila = new byte[opciones.DestinationWidth * 4];
+            for (int i = 0; i < fila.Length; i += 4)
+                (fila[i], fila[i + 1], fila[i + 2], fila[i + 3]) = (c.B, c.G, c.R, c.A);
+            for (uint y = 0; y < opciones.DestinationHeight; y++)
+                escritor.Write(fila);
             escritor.Flush();
             return Task.CompletedTask;
         }

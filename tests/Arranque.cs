@@ -12,6 +12,9 @@ namespace GARRIVO.Impresora.Pruebas;
 /// </summary>
 static class Arranque
 {
+    /// <summary>El sitio autorizado de las pruebas.</summary>
+    public const string Sitio = "https://sistema.example";
+
     /// <summary>Donde gdi32.dll (stubs/windows.c) escribe lo que se imprime.</summary>
     public static readonly string Salida = Path.Combine(Path.GetTempPath(), "garrivo-salida-prueba.txt");
 

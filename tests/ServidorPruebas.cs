@@ -9,8 +9,6 @@ namespace GARRIVO.Impresora.Pruebas;
 
 public class ServidorPruebas
 {
-    const string Sitio = "https://sistema.example";
-
     [Fact]
     public async Task EstadoDiceSiElOrigenEstaAutorizado()
     {
@@ -41,8 +39,6 @@ public class ServidorPruebas
 
 public class ImprimirPruebas
 {
-    const string Sitio = "https://sistema.example";
-
     static async Task<JsonElement> Json(HttpResponseMessage respuesta) =>
         JsonDocument.Parse(await respuesta.Content.ReadAsStringAsync()).RootElement;
 
