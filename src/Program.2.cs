@@ -102,10 +102,11 @@ internal static class Program
         // False means no exception if the key is already gone.
         Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GARRIVO-Impresora", false);
         CerrarInstalado();
+        Win32.Aviso("R CIB Impresora se desinstaló.", false);
         // El ejecutable no puede borrarse a sí mismo: una consola espera a que se cierre y borra.
+        // Se lanza después del aviso, que espera al usuario, para que los dos segundos alcancen.
         Process.Start(new ProcessStartInfo("cmd.exe", "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + Config.Carpeta + '"')
         { CreateNoWindow = true, UseShellExecute = false });
-        Win32.Aviso("R CIB Impresora se desinstaló.", false);
     }
 
     // Solo la instalada que no soy yo: la de desarrollo la cierra el depurador.

@@ -202,13 +202,24 @@ internal static class Servidor
                 string? mensaje = null;
                 if (pedido.Ruta == "/config")
                 {
-                    config.Hojas = form.GetValueOrDefault("hojas", "");
-                    config.Etiquetas = form.GetValueOrDefault("etiquetas", "");
-                    config.Tickets = form.GetValueOrDefault("tickets", "");
-                    // Each form post removes at most one approved site: the one named in "quitar".
-                    if (form.TryGetValue("quitar", out var quitar))
-                        config.Origenes.Remove(quitar);
-                    config.Guardar();
+                    // Same semaphore as the approvals, and the config loaded again inside it, so a
+                    // save never overwrites a site approved meanwhile, nor is overwritten by it.
+                    await UnaPregunta.WaitAsync();
+                    try
+                    {
+                        config = Config.Cargar();
+                        config.Hojas = form.GetValueOrDefault("hojas", "");
+                        config.Etiquetas = form.GetValueOrDefault("etiquetas", "");
+                        config.Tickets = form.GetValueOrDefault("tickets", "");
+                        // Each form post removes at most one approved site: the one named in "quitar".
+                        if (form.TryGetValue("quitar", out var quitar))
+                            config.Origenes.Remove(quitar);
+                        config.Guardar();
+                    }
+                    finally
+                    {
+                        UnaPregunta.Release();
+                    }
                     mensaje = "Configuración guardada.";
                 }
                 else
@@ -262,8 +273,8 @@ internal static class Servidor
         if (!Uri.TryCreate(origen, UriKind.Absolute, out var u) || u.Scheme is not ("https" or "http")) return false;
 
         // Only one approval runs at a time, so two requests from the same new site raise a single
-        // question. AutorizarFirmado takes the same semaphore, so the load, add and save of the
-        // config never overlap.
+        // question. AutorizarFirmado and the settings save take the same semaphore, so the load,
+        // change and save of the config never overlap.
         await UnaPregunta.WaitAsync();
         try
         {
@@ -289,7 +300,7 @@ internal static class Servidor
             if (u.Host is "localhost" or "127.0.0.1")
             {
                 // Autorizar también la otra forma de nombrar al sitio.
-                var otro = $"{u.Scheme}://{(u.Host == "localhost" ? "127.0.0.1" : "localhost")}:{u.Port}";
+                var otro = $"{u.Scheme}://{(u.Host == "localhost" ? "127.0.0.1" : "localhost")}{(u.IsDefaultPort ? "" : $":{u.Port}")}";
                 if (!actual.Origenes.Contains(otro)) actual.Origenes.Add(otro);
             }
             actual.Guardar();
