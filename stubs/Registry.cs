@@ -1,4 +1,4 @@
-// Reemplazo, fuera de Windows, del registro de Windows: solo lo que llama Program.2.cs.
+// Reemplazo, fuera de Windows, del registro de Windows: solo lo que llama Program.cs.
 // HKEY_CURRENT_USER se guarda en ~/.registro: una clave es una carpeta y un valor, un archivo con
 // su texto.
 
