@@ -154,7 +154,7 @@ static class Impresion
             int anchoPap = Win32.GetDeviceCaps(dc, Win32.HORZRES);
             int altoPap = Win32.GetDeviceCaps(dc, Win32.VERTRES);
             // QA: GARRIVO_SALIDA_PRUEBA — la prueba va a un archivo, sin papel.
-            string salida = Environment.GetEnvironmentVariable("GARRIVO_SALIDA_PRUEBA");
+            string? salida = Environment.GetEnvironmentVariable("GARRIVO_SALIDA_PRUEBA");
             var doc = new Win32.DOCINFO
             {
                 cbSize = Marshal.SizeOf<Win32.DOCINFO>(), lpszDocName = titulo,

@@ -3,7 +3,7 @@ namespace GARRIVO.Impresora;
 static class Pagina
 {
     // Página local de configuración: una impresora por tamaño, pruebas y sitios autorizados.
-    public static string Html(Config config, string mensaje = null)
+    public static string Html(Config config, string? mensaje = null)
     {
         static string Prueba(string tipo, string texto) =>
             $"<form method=\"post\" action=\"/prueba\" style=\"display:inline\">" +

@@ -45,7 +45,7 @@ internal static class Win32
     // ---------------------------------------------------------------
 
     [DllImport("gdi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    public static extern nint CreateDC(string driver, string device, string? output, nint devmode);
+    public static extern nint CreateDC(string? driver, string device, string? output, nint devmode);
 
     [DllImport("gdi32.dll")]
     public static extern bool DeleteDC(nint hdc);
