@@ -29,11 +29,11 @@ static class Impresion
     // impresora que corresponde al tamaño; Windows no la conoce -> predeterminada.
     public static string Destino(Tipo t, Config c)
     {
-        string impresoras = t == Tipo.Etiqueta ? c.Etiquetas :
+        string impresora = t == Tipo.Etiqueta ? c.Etiquetas :
             t == Tipo.Ticket ? c.Tickets : c.Hojas;
         // The configured name must match an installed printer exactly. An empty value means the
         // Windows default.
-        if (impresoras != "" && Win32.Impresoras().Contains(impresoras)) return impresoras;
+        if (impresora != "" && Win32.Impresoras().Contains(impresora)) return impresora;
         // venía de la configuración y Windows ya no la tiene: va a la predeterminada.
         return Win32.Predeterminada() ?? throw new InvalidOperationException(
             "No hay ninguna impresora predeterminada en Windows.");
@@ -44,19 +44,19 @@ static class Impresion
     {
         // 72 points per inch, so 210 mm gives about 595 pt.
         double aPts(double mm) => mm / 25.4 * 72;
-        double ancho2 = aPts(ancho), alto2 = aPts(alto);
+        double anchoPts = aPts(ancho), altoPts = aPts(alto);
         // Backslash and parentheses delimit PDF literal strings, so they are escaped. The
         // backslash is escaped first so the added backslashes are not doubled.
-        string dibujar = texto.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+        string textoPdf = texto.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
         // The font size is kept between 8 and 18. An 80 mm ticket (227 pt) gives about 10.
-        double tamano = Math.Max(8, Math.Min(18, ancho2 / 22)); // que entre en el ancho
-        string contenido = $"BT /F1 {tamano:0} Tf 18 {alto2 - 40:0} Td ({dibujar}) Tj " +
+        double tamano = Math.Max(8, Math.Min(18, anchoPts / 22)); // que entre en el ancho
+        string contenido = $"BT /F1 {tamano:0} Tf 18 {altoPts - 40:0} Td ({textoPdf}) Tj " +
             $"0 -{tamano + 8:0} Td (R CIB Impresora - prueba) Tj ET " +
-            $"2 w 10 10 {ancho2 - 20:0} {alto2 - 20:0} re S";
+            $"2 w 10 10 {anchoPts - 20:0} {altoPts - 20:0} re S";
         string[] objetos = [
             "<< /Type /Catalog /Pages 2 0 R >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {ancho2:0} {alto2:0}] " +
+            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {anchoPts:0} {altoPts:0}] " +
                 "/Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
             $"<< /Length {contenido.Length} >>\nstream\n{contenido}\nendstream",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
@@ -239,8 +239,8 @@ static class Impresion
             ColorManagementMode.DoNotColorManage);
         // After a 90° rotation the decoder's height becomes the output width, so the two
         // dimensions are swapped.
-        int eje = (int)(girar ? decodificador.PixelHeight : decodificador.PixelWidth);
-        int otro = (int)(girar ? decodificador.PixelWidth : decodificador.PixelHeight);
-        return (datos.DetachPixelData(), eje, otro);
+        int anchoFinal = (int)(girar ? decodificador.PixelHeight : decodificador.PixelWidth);
+        int altoFinal = (int)(girar ? decodificador.PixelWidth : decodificador.PixelHeight);
+        return (datos.DetachPixelData(), anchoFinal, altoFinal);
     }
 }
