@@ -19,12 +19,12 @@ internal static class Servidor
 
     public static async Task Iniciar()
     {
-        var lector = new TcpListener(IPAddress.Loopback, 17777);
-        lector.Start();
+        var escucha = new TcpListener(IPAddress.Loopback, 17777);
+        escucha.Start();
         Registro.Escribir("Escuchando en http://127.0.0.1:17777 (versión 1.0.4).");
         while (true)
         {
-            var cliente = await lector.AcceptTcpClientAsync();
+            var cliente = await escucha.AcceptTcpClientAsync();
             // Each connection is handled on its own task, so a slow client does not hold up the
             // accept loop. Errors are logged inside Atender.
             _ = Task.Run(() => Atender(cliente));
