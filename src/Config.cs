@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace GARRIVO.Impresora;
 
 /// <summary>
-/// De qué carpetas se recogen los documentos y a qué impresora va cada tipo.
+/// Qué sitios pueden imprimir y a qué impresora va cada tipo.
 /// Se guarda en ProgramData.
 /// </summary>
 internal sealed class Config
